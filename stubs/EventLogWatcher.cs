@@ -90,8 +90,8 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         /// <summary>
-        /// Holds the watcher weakly, so a watcher that nobody references any more stops polling once
-        /// it is collected, as the real one stops when it is finalized.
+        /// Holds the watcher weakly, so a replaced watcher that nobody references any more stops
+        /// polling once it is collected, rather than polling for the life of the service.
         /// </summary>
         private static void Poll(object state)
         {
