@@ -16,6 +16,7 @@ namespace ValmeFen
         private EventLogWatcher _eventLogWatcher;
         private Regex _ipRegex;
         private EventHandler<EventRecordWrittenEventArgs> _eventRecordWrittenHandler;
+        private object _watcherLockObject = new object();
         internal event EventHandler<LogonFailureEventArgs> LogonFailureEvent;
 
         internal EventLogSubscriber(string logName, string query, string ipRegEx)
@@ -43,12 +44,18 @@ namespace ValmeFen
 
         internal void StartWatching()
         {
-            _eventLogWatcher.Enabled = true;
+            lock (_watcherLockObject)
+            {
+                _eventLogWatcher.Enabled = true;
+            }
         }
 
         internal void StopWatching()
         {
-            _eventLogWatcher.Enabled = false;
+            lock (_watcherLockObject)
+            {
+                _eventLogWatcher.Enabled = false;
+            }
         }
 
         /// <summary>
@@ -57,6 +64,11 @@ namespace ValmeFen
         private void EventLogWatcher_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
         {
             EventLogRecord record = (EventLogRecord)e.EventRecord;
+            // A watcher error comes with no record.
+            if (record == null)
+            {
+                return;
+            }
             // Takes the first string property that matches the regex. Records with no matching
             // property are dropped without raising the event.
             var ipProp = record.Properties.FirstOrDefault(ep => ep.Value is string && _ipRegex.IsMatch((string)ep.Value));
@@ -69,20 +81,26 @@ namespace ValmeFen
                     LogonFailureEvent(this, new LogonFailureEventArgs() { IPAddress = ipAdr, EventLogRecord = record });
                 }
             }
+            record.Dispose();
         }
 
         /// <summary>
         /// Replaces the watcher with a fresh one that keeps the old enabled state. The new watcher
-        /// is enabled before the old handler is detached, so for a moment both are subscribed.
+        /// is enabled before the old handler is detached and the old watcher disposed, so for a
+        /// moment both are subscribed. A start or stop waits until the swap is done.
         /// </summary>
         internal void RecycleListener()
         {
-            bool wasWatching = _eventLogWatcher.Enabled;
-            var result = InitializeEventLogWatcher(_logName, _eventLogQuery);
-            result.Item1.Enabled = wasWatching;
-            _eventLogWatcher.EventRecordWritten -= _eventRecordWrittenHandler;
-            _eventLogWatcher = result.Item1;
-            _eventRecordWrittenHandler = result.Item2;
+            lock (_watcherLockObject)
+            {
+                bool wasWatching = _eventLogWatcher.Enabled;
+                var result = InitializeEventLogWatcher(_logName, _eventLogQuery);
+                result.Item1.Enabled = wasWatching;
+                _eventLogWatcher.EventRecordWritten -= _eventRecordWrittenHandler;
+                _eventLogWatcher.Dispose();
+                _eventLogWatcher = result.Item1;
+                _eventRecordWrittenHandler = result.Item2;
+            }
         }
     }
 

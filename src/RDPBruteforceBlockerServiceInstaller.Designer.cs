@@ -29,6 +29,7 @@ namespace ValmeFen
             this.serviceInstaller1.ServiceName = "ValmeFen";
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             // serviceProcessInstaller1
+            this.serviceProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
             this.serviceProcessInstaller1.Password = null;
             this.serviceProcessInstaller1.Username = null;
             // RDPBruteforceBlockerServiceInstaller

@@ -13,11 +13,13 @@ namespace ValmeFen
             var settings = new ValmeFen.Properties.Settings();
             if (settings.SendEmailNotification)
             {
-                MailMessage mm = new MailMessage(settings.EmailNotificationFrom, settings.EmailNotificationTo, messageSubject, messageBody);
+                using (MailMessage mm = new MailMessage(settings.EmailNotificationFrom, settings.EmailNotificationTo, messageSubject, messageBody))
                 // The parameterless constructor takes its host and port from the application
                 // configuration's mail settings.
-                SmtpClient smtpClient = new SmtpClient();
-                smtpClient.Send(mm);
+                using (SmtpClient smtpClient = new SmtpClient())
+                {
+                    smtpClient.Send(mm);
+                }
             }
         }
     }

@@ -2,7 +2,8 @@
 // which Mono does not have. It is compiled into the program only when the build is not on Windows.
 // A log is the folder $EVENTLOG_ROOT/<log name>, and each record in it is one *.xml file in the form
 // that Windows gives an event. While enabled, the watcher delivers each record written since, once,
-// in the order written, when it matches the query's XPath.
+// in the order written, when it matches the query's XPath. When the log cannot be read, it delivers
+// no record, as Windows does on an error.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -35,9 +36,16 @@ namespace System.Diagnostics.Eventing.Reader
         public object Value { get; internal set; }
     }
 
-    public class EventLogRecord
+    public class EventLogRecord : IDisposable
     {
         public IList<EventProperty> Properties { get; internal set; }
+
+        /// <summary>
+        /// The record is read whole from its file and holds no handle, so nothing is left to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class EventRecordWrittenEventArgs : EventArgs
@@ -45,7 +53,7 @@ namespace System.Diagnostics.Eventing.Reader
         public EventLogRecord EventRecord { get; internal set; }
     }
 
-    public class EventLogWatcher
+    public class EventLogWatcher : IDisposable
     {
         private const int PollInterval = 200;
         private EventLogQuery _query;
@@ -78,7 +86,7 @@ namespace System.Diagnostics.Eventing.Reader
                         // Records already in the log are not delivered, only those written from now on.
                         Directory.CreateDirectory(_query.Folder);
                         _seen = new HashSet<string>(Directory.GetFiles(_query.Folder, "*.xml").Select(Path.GetFileName));
-                        _pollTimer = new Timer(Poll, new WeakReference(this), PollInterval, Timeout.Infinite);
+                        _pollTimer = new Timer(DeliverNewRecords, null, PollInterval, Timeout.Infinite);
                     }
                     else if (!value && _pollTimer != null)
                     {
@@ -89,20 +97,12 @@ namespace System.Diagnostics.Eventing.Reader
             }
         }
 
-        /// <summary>
-        /// Holds the watcher weakly, so a replaced watcher that nobody references any more stops
-        /// polling once it is collected, rather than polling for the life of the service.
-        /// </summary>
-        private static void Poll(object state)
+        public void Dispose()
         {
-            var watcher = (EventLogWatcher)((WeakReference)state).Target;
-            if (watcher != null)
-            {
-                watcher.DeliverNewRecords();
-            }
+            Enabled = false;
         }
 
-        private void DeliverNewRecords()
+        private void DeliverNewRecords(object state)
         {
             lock (_lockObject)
             {
@@ -110,31 +110,43 @@ namespace System.Diagnostics.Eventing.Reader
                 {
                     return;
                 }
-                var files = new DirectoryInfo(_query.Folder).GetFiles("*.xml").Where(f => !_seen.Contains(f.Name)).OrderBy(f => f.LastWriteTimeUtc).ThenBy(f => f.Name, StringComparer.Ordinal);
-                foreach (var file in files)
+                try
                 {
-                    XDocument record;
-                    try
+                    var files = new DirectoryInfo(_query.Folder).GetFiles("*.xml").Where(f => !_seen.Contains(f.Name)).OrderBy(f => f.LastWriteTimeUtc).ThenBy(f => f.Name, StringComparer.Ordinal);
+                    foreach (var file in files)
                     {
-                        record = XDocument.Load(file.FullName);
+                        XDocument record;
+                        try
+                        {
+                            record = XDocument.Load(file.FullName);
+                        }
+                        catch (XmlException)
+                        {
+                            // Still being written: it is read whole on a later poll.
+                            continue;
+                        }
+                        _seen.Add(file.Name);
+                        // The query names elements without the event namespace.
+                        foreach (var element in record.Descendants())
+                        {
+                            element.Attributes().Where(a => a.IsNamespaceDeclaration).Remove();
+                            element.Name = element.Name.LocalName;
+                        }
+                        var handler = EventRecordWritten;
+                        if (handler != null && record.XPathSelectElements(_query.Query).Any())
+                        {
+                            var properties = record.Root.Elements("EventData").Elements("Data").Select(d => new EventProperty() { Value = d.Value }).ToList();
+                            handler(this, new EventRecordWrittenEventArgs() { EventRecord = new EventLogRecord() { Properties = properties } });
+                        }
                     }
-                    catch (XmlException)
-                    {
-                        // Still being written: it is read whole on a later poll.
-                        continue;
-                    }
-                    _seen.Add(file.Name);
-                    // The query names elements without the event namespace.
-                    foreach (var element in record.Descendants())
-                    {
-                        element.Attributes().Where(a => a.IsNamespaceDeclaration).Remove();
-                        element.Name = element.Name.LocalName;
-                    }
+                }
+                catch (IOException)
+                {
+                    // The log is gone or out of reach: the error comes with no record.
                     var handler = EventRecordWritten;
-                    if (handler != null && record.XPathSelectElements(_query.Query).Any())
+                    if (handler != null)
                     {
-                        var properties = record.Root.Elements("EventData").Elements("Data").Select(d => new EventProperty() { Value = d.Value }).ToList();
-                        handler(this, new EventRecordWrittenEventArgs() { EventRecord = new EventLogRecord() { Properties = properties } });
+                        handler(this, new EventRecordWrittenEventArgs());
                     }
                 }
                 _pollTimer.Change(PollInterval, Timeout.Infinite);

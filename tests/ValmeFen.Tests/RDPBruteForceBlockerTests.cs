@@ -286,15 +286,26 @@ namespace ValmeFen.Tests
         }
 
         [Fact]
-        public void ARecycledWatcherCountsEachNewRecordOnce()
+        public void ARecycledWatcherCountsEachNewRecordOnceAndTheReplacedOneStops()
         {
-            // The replaced watcher stays enabled, as the real one does while nothing collects it.
             var replacedWatcher = _service.Watcher();
             _service.RunTimer("RecycleListener");
             WriteRecords("203.0.113.5", 10);
             WaitForLastRecordPastLimit();
             Assert.Single(Entries("exceeded max allowed logon failures"));
-            GC.KeepAlive(replacedWatcher);
+            Assert.False((bool)replacedWatcher.GetType().GetProperty("Enabled").GetValue(replacedWatcher));
+        }
+
+        [Fact]
+        public void AnErrorFromTheWatcherEndsNothingAndLaterRecordsCount()
+        {
+            // The log out of reach for a while: the watcher reports errors with no record.
+            Directory.Delete(Path.Combine(_root, "Security"));
+            Thread.Sleep(1000);
+            Directory.CreateDirectory(Path.Combine(_root, "Security"));
+            WriteRecords("203.0.113.5", 10);
+            WaitForLastRecordPastLimit();
+            Assert.Single(Entries("IP 203.0.113.5 exceeded max allowed logon failures"));
         }
     }
 }
