@@ -125,7 +125,7 @@ namespace ValmeFen
                     try
                     {
                         // log some stuff about the failed logons, dump all the EventProperty values
-                        EventLog.WriteEntry("IP " + e.IPAddress + " exceeded max allowed logon failures. Properties: " + ((e.EventLogRecord != null && e.EventLogRecord.Properties != null) ? string.Join("\r\n", e.EventLogRecord.Properties.Select(p => p.Value is string ? (string)p.Value : p.Value.ToString()).ToArray()) : "[none]"), EventLogEntryType.Information);
+                        EventLog.WriteEntry("IP " + e.IPAddress + " exceeded max allowed logon failures. Properties: " + ((e.EventLogRecord != null && e.EventLogRecord.Properties != null) ? string.Join("\r\n", e.EventLogRecord.Properties.Select(p => p.Value.ToString()).ToArray()) : "[none]"), EventLogEntryType.Information);
                     }
                     catch { }
                     try
